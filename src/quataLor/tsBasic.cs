@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using tsBasic;
-using tsBasic.Parser;
 namespace quataLor
 {
 	class tsBasic : tsBasicCore

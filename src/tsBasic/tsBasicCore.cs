@@ -824,7 +824,7 @@ namespace tsBasic
         {
             if (skipBlank())
             {
-                if (machineState.excutionCode[machineState.wordPtr] == (int)KEYWORD.STR)
+                if (machineState.excutionCode[machineState.wordPtr] == (int)KEYWORD.STRING)
                 {
                     print(getString());
                     if (skipBlank())
@@ -1149,21 +1149,20 @@ namespace tsBasic
                     }
                     switch (code)
                     {
-                        case (byte)KEYWORD.STR:
+                        case (byte)KEYWORD.STRING:
                         case (byte)KEYWORD.TIME:
                         case (byte)KEYWORD.DATE:
-                        case (byte)KEYWORD.STR_:
-                        case (byte)KEYWORD.MID_STR:
-                        case (byte)KEYWORD.LEFT_STR:
-                        case (byte)KEYWORD.RIGHT_STR:
-                        case (byte)KEYWORD.SPACE:
-                        case (byte)KEYWORD.STRING:
-                        case (byte)KEYWORD.HEX_STR:
+                        case (byte)KEYWORD.STR:
+                        case (byte)KEYWORD.MID:
+                        case (byte)KEYWORD.LEFT:
+                        case (byte)KEYWORD.RIGHT:
+                        case (byte)KEYWORD.STRING_:
+                        case (byte)KEYWORD.CHR:
+                        case (byte)KEYWORD.HEX_:
                             print(exprString());
                             break;
 
                         case (byte)KEYWORD.FLOAT:
-                        case (byte)KEYWORD.INT_CHANGE:
                         case (byte)KEYWORD.RND:
                         case (byte)KEYWORD.ABS:
                         case (byte)KEYWORD.SGN:
@@ -1464,7 +1463,7 @@ namespace tsBasic
                         {
                             // Strings and labels are UTF-16 pairs ended by a zero byte; skipping
                             // in steps of 2 stops at the first zero low byte.
-                            case (byte)KEYWORD.STR:
+                            case (byte)KEYWORD.STRING:
                             case (byte)KEYWORD.LABEL:
                                 p++;
                                 while (code[p] != 0)
@@ -3050,7 +3049,6 @@ namespace tsBasic
                         case 0x0d:
                         case (byte)'(':
                         case (byte)'-':
-                        case (byte)KEYWORD.INT_CHANGE:
                         case (byte)KEYWORD.RND:
                         case (byte)KEYWORD.ABS:
                         case (byte)KEYWORD.SGN:
@@ -3075,7 +3073,7 @@ namespace tsBasic
                                 result.Add((float)val);
                             }
                             break;
-                        case (byte)KEYWORD.STR:
+                        case (byte)KEYWORD.STRING:
                             result.Add(exprString());
                             break;
                         case (byte)KEYWORD.LABEL:
@@ -3746,7 +3744,7 @@ namespace tsBasic
         {
             switch (machineState.excutionCode[machineState.wordPtr])
             {
-                case (byte)KEYWORD.STR:
+                case (byte)KEYWORD.STRING:
                     return getString();
 
                 case (byte)KEYWORD.VARIABLE:
@@ -3767,8 +3765,8 @@ namespace tsBasic
                     machineState.wordPtr++;
                     return inkey();
 
-                // STRING(n) gives the single character with code n, for n 0..255.
-                case (byte)KEYWORD.STRING:
+                // CHR$(n) gives the single character with code n, for n 0..255.
+                case (byte)KEYWORD.CHR:
                     machineState.wordPtr++;
                     if (skipBlank())
                     {
@@ -3787,7 +3785,7 @@ namespace tsBasic
                     errorPrint(ERRSTR_SYNTAX_ERROR);
                     return null;
 
-                case (byte)KEYWORD.LEFT_STR:
+                case (byte)KEYWORD.LEFT:
                     machineState.wordPtr++;
                     if (skipBlank())
                     {
@@ -3813,7 +3811,7 @@ namespace tsBasic
 
                 // MID$(s,start[,len]) with 0-based start; len is clipped to the string, e.g.
                 // MID$("HELLO",1,10) gives "ELLO".
-                case (byte)KEYWORD.MID_STR:
+                case (byte)KEYWORD.MID:
                     machineState.wordPtr++;
                     if (skipBlank())
                     {
@@ -3844,7 +3842,7 @@ namespace tsBasic
 
                 // RIGHT$(s,start) returns from 0-based start to the end, e.g. RIGHT$("HELLO",3)
                 // gives "LO".
-                case (byte)KEYWORD.RIGHT_STR:
+                case (byte)KEYWORD.RIGHT:
                     machineState.wordPtr++;
                     if (skipBlank())
                     {
@@ -3865,7 +3863,7 @@ namespace tsBasic
                     errorPrint(ERRSTR_SYNTAX_ERROR);
                     return null;
 
-                case (byte)KEYWORD.STR_:
+                case (byte)KEYWORD.STR:
                     machineState.wordPtr++;
                     if (skipBlank() && machineState.excutionCode[machineState.wordPtr] == '(')
                     {
@@ -3879,7 +3877,7 @@ namespace tsBasic
                     errorPrint(ERRSTR_SYNTAX_ERROR);
                     return null;
 
-                case (byte)KEYWORD.HEX_STR:
+                case (byte)KEYWORD.HEX_:
                     machineState.wordPtr++;
                     if (skipBlank() && machineState.excutionCode[machineState.wordPtr] == '(')
                     {
@@ -3894,7 +3892,7 @@ namespace tsBasic
                     return null;
 
                 // Takes (count, string) and repeats the string count times.
-                case (byte)KEYWORD.SPACE:
+                case (byte)KEYWORD.STRING_:
                     machineState.wordPtr++;
                     if (skipBlank() && machineState.excutionCode[machineState.wordPtr] == '(')
                     {
@@ -4470,7 +4468,7 @@ namespace tsBasic
                             machineState.readPtr = machineState.wordPtr;
                             return ret;
 
-                        case (byte)KEYWORD.STR:
+                        case (byte)KEYWORD.STRING:
                             machineState.wordPtr = machineState.readPtr;
                             ret = getString();
                             machineState.readPtr = machineState.wordPtr;
@@ -4626,7 +4624,7 @@ namespace tsBasic
                         ch = src[ptr];
                         if (ch == '"')
                         {
-                            image.Add((byte)KEYWORD.STR);
+                            image.Add((byte)KEYWORD.STRING);
                             foreach (var val in Encoding.Unicode.GetBytes(str))
                             {
                                 image.Add(val);
@@ -4842,7 +4840,7 @@ namespace tsBasic
                             i += 4;
                             continue;
                         }
-                    case (byte)KEYWORD.STR:
+                    case (byte)KEYWORD.STRING:
                         {
                             var temp = new List<byte>();
                             i++;

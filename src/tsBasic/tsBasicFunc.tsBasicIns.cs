@@ -164,6 +164,10 @@ namespace tsBasic
 		/// meanings never share a code.
 		/// </summary>
 		LABEL = 14,
+		/// <summary>
+		/// ASSIGN is the byte the tokenizer stores for '=' (0x3D), which setVariable compares with.
+		/// </summary>
+		ASSIGN = 0x3D,
 
 		// 命令
 		CLS = 128, DATA, DIM, END, FOR, FCLOSE, FOPEN, FREAD, GOSUB, GOTO, IF, INPUT, LIST, LOCATE, NEW, NEXT, ON, PRINT, RANDOMIZE, READ, REM, RENUM, RESTORE, RUN, RETURN, SCREEN, CHDIR, FILES, KILL, LOAD, MKDIR, SAVE,
