@@ -802,14 +802,15 @@ namespace tsBasic
                                 }
                                 machineState.linePtr = line;
                                 machineState.wordPtr = 0;
+                                machineState.stateMode = STATE_MODE.RUN;
                             }
                         }
                     }
                     else
                     {
-                        // False condition skips the rest of the current program line, including
-                        // any statements after colons.
-                        machineState.wordPtr = machineState.code[machineState.linePtr].code.Count;
+                        // False condition skips the rest of the line being run, including any
+                        // statements after colons.
+                        machineState.wordPtr = machineState.excutionCode.Count;
                     }
                 }
             }
@@ -841,7 +842,7 @@ namespace tsBasic
                         }
                     }
                 }
-                if (machineState.wordPtr < machineState.excutionCode.Count && machineState.excutionCode[machineState.wordPtr++] == (int)KEYWORD.VARIABLE)
+                if (skipBlank() && machineState.excutionCode[machineState.wordPtr++] == (int)KEYWORD.VARIABLE)
                 {
                     machineState.variable[machineState.excutionCode[machineState.wordPtr++]].val = input();
                     return;
@@ -1108,6 +1109,7 @@ namespace tsBasic
                             {
                                 machineState.linePtr = line;
                                 machineState.wordPtr = 0;
+                                machineState.stateMode = STATE_MODE.RUN;
                                 return;
                             }
                         }
@@ -1132,9 +1134,9 @@ namespace tsBasic
         }
 
         /// <summary>
-        /// PRINT items separated by ',' (prints a tab) run until ':' or ';'; the leading token
-        /// decides whether an item is formatted as a string, float or int. A trailing ';'
-        /// suppresses the newline.
+        /// PRINT items separated by ',' (prints a tab) run until ':', ';' or a ' comment; the
+        /// leading token decides whether an item is formatted as a string, float or int. A
+        /// trailing ';' suppresses the newline.
         /// </summary>
         private void st_print()
         {
@@ -1143,7 +1145,7 @@ namespace tsBasic
                 if (skipBlank())
                 {
                     byte code = machineState.excutionCode[machineState.wordPtr];
-                    if (code == ':' || code == ';')
+                    if (code == ':' || code == ';' || code == '\'')
                     {
                         break;
                     }
@@ -1174,6 +1176,8 @@ namespace tsBasic
                         case (byte)KEYWORD.ACOS:
                         case (byte)KEYWORD.ATAN:
                         case (byte)KEYWORD.SQR:
+                        case (byte)KEYWORD.RADIAN:
+                        case (byte)KEYWORD.DEGREE:
                         case (byte)KEYWORD.VAL:
                         case (byte)KEYWORD.ASC:
                         case (byte)KEYWORD.POINT:
@@ -1380,12 +1384,11 @@ namespace tsBasic
         }
 
         /// <summary>
-        /// Used for REM, ' and DATA: abandons the rest of the line by moving to the next line.
+        /// Used for REM, ' and DATA: abandons the rest of the line being run.
         /// </summary>
         private void st_rem()
         {
-            machineState.wordPtr = 0;
-            machineState.linePtr++;
+            machineState.wordPtr = machineState.excutionCode.Count;
         }
 
         /// <summary>
@@ -1465,7 +1468,6 @@ namespace tsBasic
                             // in steps of 2 stops at the first zero low byte.
                             case (byte)KEYWORD.STRING:
                             case (byte)KEYWORD.LABEL:
-                                p++;
                                 while (code[p] != 0)
                                 {
                                     p += 2;
@@ -1488,10 +1490,14 @@ namespace tsBasic
                                 break;
                             default:
                                 // Bytes below 0x80 that are not listed are single-byte symbols
-                                // such as operators.
-                                if (key >= 0x80)
+                                // such as operators; a ' comment runs to the end of the line.
+                                if (key == '\'')
                                 {
-                                    if (key == (int)KEYWORD.REM || key == '\'')
+                                    p = code.Count;
+                                }
+                                else if (key >= 0x80)
+                                {
+                                    if (key == (int)KEYWORD.REM)
                                     {
                                         p = code.Count;
                                     }
@@ -1551,10 +1557,6 @@ namespace tsBasic
                                         }
                                     }
                                 }
-                                else
-                                {
-                                    p += 1;
-                                }
                                 break;
                         }
                     }
@@ -1608,10 +1610,20 @@ namespace tsBasic
                         if (parameters[0] is int)
                         {
                             offset = lineToIndex((int)parameters[0], 1);
+                            if (offset < 0)
+                            {
+                                errorPrint(ERRSTR_UNDEFINED_LINE_NUMBER);
+                                return;
+                            }
                         }
                         else if (parameters[0] is string)
                         {
                             offset = labelToIndex(parameters[0] as string);
+                            if (offset < 0)
+                            {
+                                errorPrint(ERRSTR_UNDEFINED_LABEL);
+                                return;
+                            }
                         }
                     }
                     else
@@ -2303,7 +2315,7 @@ namespace tsBasic
                 if (skipBlank() && machineState.excutionCode[machineState.wordPtr] == '(')
                 {
                     var parameters2 = getParamsBrackets(true);
-                    if (parameters2.Length == 2 && parameters2[0] is int && parameters2[0] is int)
+                    if (parameters2.Length == 2 && parameters2[0] is int && parameters2[1] is int)
                     {
                         int col = 0;
                         var parameters3 = getParams();
@@ -2542,7 +2554,7 @@ namespace tsBasic
                         switch (delayCommand.command)
                         {
                             case KEYWORD.LIST:
-                                if (delayCommand.ptr <= delayCommand.end)
+                                if (0 <= delayCommand.ptr && delayCommand.ptr <= delayCommand.end)
                                 {
                                     print(string.Format("{0,5} ", machineState.code[delayCommand.ptr].line));
                                     print(getSourceString(machineState.code[delayCommand.ptr++].code) + "\n");
@@ -3060,6 +3072,9 @@ namespace tsBasic
                         case (byte)KEYWORD.ACOS:
                         case (byte)KEYWORD.ATAN:
                         case (byte)KEYWORD.SQR:
+                        case (byte)KEYWORD.RADIAN:
+                        case (byte)KEYWORD.DEGREE:
+                        case (byte)KEYWORD.KEY_STATE:
                         case (byte)KEYWORD.VAL:
                         case (byte)KEYWORD.ASC:
                         case (byte)KEYWORD.POINT:
@@ -3074,6 +3089,16 @@ namespace tsBasic
                             }
                             break;
                         case (byte)KEYWORD.STRING:
+                        case (byte)KEYWORD.TIME:
+                        case (byte)KEYWORD.DATE:
+                        case (byte)KEYWORD.INKEY:
+                        case (byte)KEYWORD.STR:
+                        case (byte)KEYWORD.MID:
+                        case (byte)KEYWORD.LEFT:
+                        case (byte)KEYWORD.RIGHT:
+                        case (byte)KEYWORD.STRING_:
+                        case (byte)KEYWORD.CHR:
+                        case (byte)KEYWORD.HEX_:
                             result.Add(exprString());
                             break;
                         case (byte)KEYWORD.LABEL:
@@ -3457,9 +3482,7 @@ namespace tsBasic
                             var parameters = getParamsBrackets();
                             if (parameters.Length == 1)
                             {
-                                // Convert.ToInt32 rounds half to even rather than truncating, so
-                                // INT(2.5) gives 2 and INT(3.5) gives 4.
-                                return Convert.ToInt32(parameters[0]);
+                                return Math.Floor(Convert.ToDouble(parameters[0]));
                             }
                         }
                         break;
