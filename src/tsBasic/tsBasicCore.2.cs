@@ -159,7 +159,7 @@ namespace tsBasic
             {
                 if (!Path.IsPathRooted(fname))
                 {
-                    fname = localPath() + fname;
+                    fname = localPath() + machineState.currentDirectory + fname;
                 }
                 if (File.Exists(fname))
                 {
@@ -209,7 +209,8 @@ namespace tsBasic
         }
 
         /// <summary>
-        /// Mode 0 opens an existing file for reading; mode 1 opens or creates one for writing.
+        /// Mode 0 opens an existing file for reading; mode 1 creates one for writing, emptying any
+        /// file of that name.
         /// </summary>
         public virtual object fopen(string fname, int mode)
         {
@@ -219,9 +220,7 @@ namespace tsBasic
                 case 0:
                     return new BinaryReader(new FileStream(fname, FileMode.Open));
                 case 1:
-                    // OpenOrCreate does not truncate, so writing a shorter file leaves the old
-                    // tail in place.
-                    return new BinaryWriter(new FileStream(fname, FileMode.OpenOrCreate));
+                    return new BinaryWriter(new FileStream(fname, FileMode.Create));
                 default:
                     return null;
             }

@@ -430,7 +430,12 @@ namespace tsBasic
                     }
                     else
                     {
-                        path += System.IO.Path.GetDirectoryName(parameters[0] as string);
+                        path += System.IO.Path.GetDirectoryName(fname);
+                        var pathname = System.IO.Path.GetFileName(fname);
+                        if (pathname != "")
+                        {
+                            pattern = pathname;
+                        }
                     }
                     if (parameters.Length > 1 && parameters[1] is int && (int)parameters[1] != 0)
                     {
@@ -583,23 +588,14 @@ namespace tsBasic
                                 machineState.wordPtr = mptr;
                                 return;
                             case DEF_TYPE.STR:
-                                // Reads 2-byte pairs until a zero or end-of-stream char; both
-                                // halves of each pair are kept as separate chars in the string.
+                                // Reads chars up to a zero char or the end of the file; the
+                                // marker is not kept.
                                 List<char> list = new List<char>();
-                                int a, b;
-                                do
+                                int a;
+                                while ((a = reader.Read()) > 0)
                                 {
-                                    a = reader.Read();
                                     list.Add((char)a);
-                                    if (a <= 0)
-                                    {
-                                        break;
-                                    }
-                                    b = reader.Read();
-                                    list.Add((char)b);
                                 }
-                                while (a > 0);
-                                while (reader.Read() > 0) ;
                                 setValue(new string(list.ToArray()));
                                 machineState.wordPtr = mptr;
                                 return;
@@ -616,14 +612,14 @@ namespace tsBasic
 
         /// <summary>
         /// FWRITE value, handle[, bytes]: an int writes its low-order bytes, count given by the
-        /// third argument (default 4), as chars through the writer's encoding; a float writes 4
-        /// bytes; a string writes its chars.
+        /// third argument (default 4), as raw bytes; a float writes 4 bytes; a string writes its
+        /// chars.
         /// </summary>
         private void st_fwrite()
         {
             if (skipBlank())
             {
-                var parameters = getParams(true);
+                var parameters = getParams();
                 if (parameters.Length > 1 && parameters[1] is System.IO.BinaryWriter)
                 {
                     System.IO.BinaryWriter writer = parameters[1] as System.IO.BinaryWriter;
@@ -640,18 +636,12 @@ namespace tsBasic
                             num = size;
                         }
                         byte[] buff = BitConverter.GetBytes((int)parameters[0]);
-                        char[] cbuff = new char[num];
-
-                        for (int i = 0; i < num; i++)
-                        {
-                            cbuff[i] = (char)buff[i];
-                        }
-                        writer.Write(cbuff, 0, num);
+                        writer.Write(buff, 0, num);
                         return;
                     }
-                    else if (parameters[0] is float)
+                    else if (parameters[0] is float || parameters[0] is double)
                     {
-                        writer.Write((float)parameters[0]);
+                        writer.Write(Convert.ToSingle(parameters[0]));
                         return;
                     }
                     else if (parameters[0] is string)
@@ -2491,6 +2481,7 @@ namespace tsBasic
             funcTable[(int)KEYWORD.ROLL - 0x80] = st_roll;
             funcTable[(int)KEYWORD.FCLOSE - 0x80] = st_fclose;
             funcTable[(int)KEYWORD.FREAD - 0x80] = st_fread;
+            funcTable[(int)KEYWORD.FWRITE - 0x80] = st_fwrite;
             funcTable[(int)KEYWORD.GCLS - 0x80] = st_gcls;
             funcTable[(int)KEYWORD.LINE - 0x80] = st_line;
             funcTable[(int)KEYWORD.CIRCLE - 0x80] = st_circle;

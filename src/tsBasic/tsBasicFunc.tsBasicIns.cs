@@ -49,7 +49,7 @@ namespace tsBasic
 		//-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----
 		// F
 		static Dictionary<KEYWORD, string> keywordsF = new Dictionary<KEYWORD, string>() {
-			{ KEYWORD.FILES, "files" }, { KEYWORD.FOR, "for" }, { KEYWORD.FCLOSE, "fclose" }, { KEYWORD.FOPEN, "fopen" }, { KEYWORD.FREAD, "fread" }
+			{ KEYWORD.FILES, "files" }, { KEYWORD.FOR, "for" }, { KEYWORD.FCLOSE, "fclose" }, { KEYWORD.FOPEN, "fopen" }, { KEYWORD.FREAD, "fread" }, { KEYWORD.FWRITE, "fwrite" }
 		};
 
 		//-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----*-----
@@ -180,11 +180,11 @@ namespace tsBasic
 		/// </summary>
 		AND, OR, XOR, NOT, MOD, ASC, CHR, MID, LEFT, RIGHT, STR, STRING_, VAL, HEX_, INT_, WAIT, SWAIT, RND, ABS, SGN, TIME, DATE, INKEY, KEY_STATE,
 		/// <summary>
-		/// SIN is 184 and DEFSTR ends the implicit run at 195. Codes 196 to 207 are unassigned
-		/// because GCLS is pinned to 208. Up to twelve members can be added here before they would
-		/// collide with GCLS.
+		/// SIN is 184, DEFSTR is 195 and FWRITE ends the implicit run at 196. Codes 197 to 207 are
+		/// unassigned because GCLS is pinned to 208. Up to eleven members can be added here before
+		/// they would collide with GCLS.
 		/// </summary>
-		SIN, COS, TAN, ASIN, ACOS, ATAN, SQR, RADIAN, DEGREE, DEFINT, DEFSNG, DEFSTR,
+		SIN, COS, TAN, ASIN, ACOS, ATAN, SQR, RADIAN, DEGREE, DEFINT, DEFSNG, DEFSTR, FWRITE,
 
 		/// <summary>
 		/// The graphics commands restart at an explicit 208, so their codes do not depend on the
