@@ -251,7 +251,7 @@ namespace quataLor
 		{
 			// Any non-printing key code (cursor keys, Enter, etc.) breaks the insert-mode link
 			// between the current line and its continuation.
-			if( e.KeyCode < Keys.Space )
+			if( e.KeyCode < Keys.Space || ( Keys.Left <= e.KeyCode && e.KeyCode <= Keys.Down ) )
 			{
 				insertLink = 0;
 			}
@@ -409,6 +409,10 @@ namespace quataLor
 					cursor.X = 0;
 					cursor.Y++;
 				}
+				else if( chr == '\t' )
+				{
+					cursor.X = ( cursor.X / 8 + 1 ) * 8;
+				}
 				else if( chr >= SPACE )
 				{
 					text[cursor.Y][cursor.X++] = str[i];
@@ -440,12 +444,19 @@ namespace quataLor
         /// <param name="y">Y座標</param>
         public void locate( int x, int y )
 		{
-			// Only the upper bounds are clamped here.
-			if( x >= consoleSize.Width )
+			if( x < 0 )
+			{
+				x = 0;
+			}
+			else if( x >= consoleSize.Width )
 			{
 				x = consoleSize.Width - 1;
 			}
-			if( y >= consoleSize.Height )
+			if( y < 0 )
+			{
+				y = 0;
+			}
+			else if( y >= consoleSize.Height )
 			{
 				y = consoleSize.Height - 1;
 			}
@@ -525,9 +536,8 @@ namespace quataLor
                 }
                 if (fill)
                 {
-                    // Equal start and sweep angles (the default 0, 0) mean a full ellipse rather
-                    // than an empty arc.
-                    if (start == step)
+                    // A sweep of 0 (the default) means a full ellipse rather than an empty arc.
+                    if (step == 0)
                     {
                         g.FillEllipse(new SolidBrush(col), rect);
                     }
@@ -538,7 +548,7 @@ namespace quataLor
                 }
                 else
                 {
-                    if (start == step)
+                    if (step == 0)
                     {
                         g.DrawEllipse(new Pen(col), rect);
                     }
@@ -746,18 +756,18 @@ namespace quataLor
                 rect.Width += rect.X;
                 rect.X = 0;
             }
-            if( rect.Right >= ScreenSize.Width )
+            if( rect.Right > ScreenSize.Width )
             {
-                rect.Width -= rect.Right - ScreenSize.Width + 1;
+                rect.Width -= rect.Right - ScreenSize.Width;
             }
             if( rect.Top < 0 )
             {
                 rect.Height += rect.Y;
                 rect.Y = 0;
             }
-            if( rect.Bottom >= ScreenSize.Height )
+            if( rect.Bottom > ScreenSize.Height )
             {
-                rect.Height -= rect.Bottom - ScreenSize.Height + 1;
+                rect.Height -= rect.Bottom - ScreenSize.Height;
             }
 
 			// 描画
@@ -784,6 +794,8 @@ namespace quataLor
 			Marshal.Copy( values, 0, ptr, values.Length );
 
 			graphicScreen[screen].UnlockBits( bmpData );
+
+			refreshFlag = true;
 		}
 
 		/// <summary>
@@ -894,6 +906,8 @@ namespace quataLor
                 g.SmoothingMode = SmoothingMode.None;
                 g.DrawImage(backGround, new Point(0, 0));
             }
+
+            refreshFlag = true;
         }
 
         /// <summary>
