@@ -39,7 +39,6 @@ namespace quataLor
 			basic = new tsBasic( this );
 			basic.inkeyString = "";
 			basic.initialize();
-			Console.refresh();
 			timer.Start();
 		}
 
@@ -141,10 +140,9 @@ namespace quataLor
 		/// </summary>
 		private void Console_MouseDown( object sender, MouseEventArgs e )
 		{
-			if( basic.getState() == tsBasicCore.STATE_MODE.EDIT && !basic.inputFlag )
+			if( basic.getState() == tsBasicCore.STATE_MODE.EDIT )
 			{
 				Console.setCursor( e.Location );
-				Console.refresh();
 			}
 			touchInfo.type = 1;
 			touchInfo.point = e.Location;
