@@ -203,9 +203,16 @@ namespace quataLor
 						// Insert mode: when the last cell of the current line (or of its
 						// already-linked continuation line) is occupied, a blank continuation line
 						// is opened below by shifting later lines down, and insertLink stays 1 so
-						// following keystrokes keep spilling into that line.
+						// following keystrokes keep spilling into that line. On the last row the text
+						// is scrolled up one line first to make room for it.
 						if( text[cursor.Y + insertLink][consoleSize.Width - 1] != SPACE )
 						{
+							if( cursor.Y == consoleSize.Height - 1 )
+							{
+								cursor.Y++;
+								cursorCheck();
+								cursor.Y--;
+							}
 							insertLink = 1;
 							for( int y=consoleSize.Height-1; y>cursor.Y+insertLink; y-- )
 							{
@@ -327,6 +334,8 @@ namespace quataLor
 			// control is stretched away from ScreenSize.
 			cursor.X = pos.X * consoleSize.Width / this.Width;
 			cursor.Y = pos.Y * consoleSize.Height / this.Height;
+			// Like the arrow keys, a move with the mouse ends the insert-mode link.
+			insertLink = 0;
 			drawCursor();
 
 			refreshFlag = true;

@@ -100,6 +100,34 @@ namespace quataLor.Tests
             console.keyPress(new KeyPressEventArgs('x'));
             Assert.Equal(" x", Row(console, 3));
             Assert.Equal("zzz", Row(console, 4));
+
+            // The mouse moves the cursor too: "x" is now on row 4 and "zzz" on row 5.
+            console.locate(0, 0);
+            console.keyPress(new KeyPressEventArgs('c'));
+            var size = console.Size = console.ScreenSize;
+            var cells = console.getConsoleSize();
+            console.setCursor(new Point(5 * size.Width / (2 * cells.Width), 9 * size.Height / (2 * cells.Height)));
+            console.keyPress(new KeyPressEventArgs('y'));
+            Assert.Equal(" xy", Row(console, 4));
+            Assert.Equal("zzz", Row(console, 5));
+        }
+
+        [Fact]
+        public void InsertOnTheLastRowScrollsUpToOpenItsContinuation()
+        {
+            var console = NewConsole();
+            var size = console.getConsoleSize();
+            console.locate(0, size.Height - 2);
+            console.print(new string('a', size.Width));
+            console.locate(0, size.Height - 2);
+            console.keyDown(new KeyEventArgs(Keys.Insert));
+            for (int i = 0; i <= size.Width; i++)
+            {
+                console.keyPress(new KeyPressEventArgs('b'));
+            }
+            Assert.Equal(new string('b', size.Width), Row(console, size.Height - 3));
+            Assert.Equal("b" + new string('a', size.Width - 1), Row(console, size.Height - 2));
+            Assert.Equal("a", Row(console, size.Height - 1));
         }
     }
 }
