@@ -579,7 +579,7 @@ namespace quataLor
         /// <param name="col">塗りつぶし色</param>
         public void paint( int screen, Point p, Color col, bool da=false )
         {
-            Point[]	buffer = new Point[1000];
+            Point[]	buffer = new Point[ScreenSize.Width * ScreenSize.Height * 2 + 2];
             int	x, y;
             int bufCount = 0;
             int	readIndex = 0;
@@ -623,10 +623,10 @@ namespace quataLor
                         {
                             buffer[bufCount].X = x;
                             buffer[bufCount++].Y = y - 1;
-                            // The queue is a 1000-entry ring; bufCount and readIndex wrap
-                            // together, so the loop ends when the write index catches up with the
-                            // read index.
-                            bufCount %= 1000;
+                            // The queue is a ring; each painted pixel queues at most one seed
+                            // above and one below, so the write index never catches up with the
+                            // read index, and the loop ends when the read index catches up.
+                            bufCount %= buffer.Length;
                             upSeek = false;
                         }
                     }
@@ -640,7 +640,7 @@ namespace quataLor
 						{
 							buffer[bufCount].X = x;
 							buffer[bufCount++].Y = y + 1;
-							bufCount %= 1000;
+							bufCount %= buffer.Length;
 							downSeek = false;
 						}
 					}
@@ -653,7 +653,7 @@ namespace quataLor
 
                 // 右方向
                 x = buffer[readIndex++].X + 1;
-				readIndex %= 1000;
+				readIndex %= buffer.Length;
                 upSeek = upMemory;
 				downSeek = downMemory;
 				while( x < ScreenSize.Width && screenBuffer.GetPixel( x, y ) == orgCol )
@@ -664,7 +664,7 @@ namespace quataLor
 						{
 							buffer[bufCount].X = x;
 							buffer[bufCount++].Y = y - 1;
-							bufCount %= 1000;
+							bufCount %= buffer.Length;
 							upSeek = false;
 						}
 					}
@@ -678,7 +678,7 @@ namespace quataLor
 						{
 							buffer[bufCount].X = x;
 							buffer[bufCount++].Y = y + 1;
-							bufCount %= 1000;
+							bufCount %= buffer.Length;
 							downSeek = false;
 						}
 					}

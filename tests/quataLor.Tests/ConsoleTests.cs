@@ -48,6 +48,22 @@ namespace quataLor.Tests
         }
 
         [Fact]
+        public void PaintReachesEveryPartOfARegionWithManyObstacles()
+        {
+            var console = NewConsole();
+            var size = console.ScreenSize;
+            for (int y = 1; y < size.Height; y += 2)
+            {
+                for (int x = 1; x < size.Width; x += 2)
+                {
+                    console.pset(0, new Point(x, y), Color.White);
+                }
+            }
+            console.paint(0, new Point(size.Width / 2, size.Height / 2), Color.Red);
+            Assert.Equal(Color.Red.ToArgb(), console.point(0, new Point(0, 0)).ToArgb());
+        }
+
+        [Fact]
         public void GrectFillsUpToTheRightAndBottomEdges()
         {
             var console = NewConsole();
