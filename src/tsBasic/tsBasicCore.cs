@@ -2886,13 +2886,16 @@ namespace tsBasic
         }
 
         /// <summary>
-        /// keywords is grouped by first letter; the word must start with a letter or the index is
-        /// out of range. A non-match yields the default KEYWORD value, which callers test with &gt;
-        /// 0.
+        /// keywords is grouped by first letter, a to z; a word starting with any other letter is no
+        /// keyword. A non-match yields the default KEYWORD value, which callers test with &gt; 0.
         /// </summary>
         private KEYWORD checkReservedWord(string word)
         {
             word = word.ToLower();
+            if (word[0] < 'a' || 'z' < word[0])
+            {
+                return default(KEYWORD);
+            }
             return keywords[word[0] - 'a'].Where(w => w.Value == word).FirstOrDefault().Key;
         }
 
@@ -4946,8 +4949,13 @@ namespace tsBasic
                     numStr += command[idx];
                     idx++;
                 };
-                // ushort.Parse throws for numbers above 65535.
-                ushort line = ushort.Parse(numStr);
+                // Line numbers run up to 65535.
+                ushort line;
+                if (!ushort.TryParse(numStr, out line))
+                {
+                    errorPrint(ERRSTR_OUT_OF_RANGE);
+                    return;
+                }
                 if (command.Length > idx)
                 {
                     while (command[idx] == ' ' || command[idx] == '\t')

@@ -89,6 +89,15 @@ namespace quataLor.Tests
         }
 
         [Fact]
+        public void NamesMayStartWithAnyLetterAndLineNumbersStopAt65535()
+        {
+            var basic = new Basic();
+            Assert.Equal("Ready\n6\nReady\n", basic.Run("点=3", "PRINT 点*2"));
+            Assert.Equal("Out of range\n", basic.Run("70000 PRINT 1"));
+            Assert.Equal("Ready\n", basic.Run("LIST"));
+        }
+
+        [Fact]
         public void GrectChecksBothSizeValues()
         {
             Assert.Equal("Missing parameter\n", new Basic().Run("GRECT (0,0),(10,\"a\")"));
