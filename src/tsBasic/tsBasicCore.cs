@@ -2891,7 +2891,7 @@ namespace tsBasic
         /// </summary>
         private KEYWORD checkReservedWord(string word)
         {
-            word = word.ToLower();
+            word = word.ToLowerInvariant();
             if (word[0] < 'a' || 'z' < word[0])
             {
                 return default(KEYWORD);
@@ -2901,12 +2901,12 @@ namespace tsBasic
 
         private int checkEnvironmentWord(string word)
         {
-            return Array.IndexOf(EnvironmentWord, word.ToUpper());
+            return Array.IndexOf(EnvironmentWord, word.ToUpperInvariant());
         }
 
         private int checkEnvironmentArrayWord(string word)
         {
-            return Array.IndexOf(EnvironmentArrayWord, word.ToUpper());
+            return Array.IndexOf(EnvironmentArrayWord, word.ToUpperInvariant());
         }
 
         /// <summary>
@@ -4602,7 +4602,7 @@ namespace tsBasic
                         try
                         {
                             image.Add((byte)KEYWORD.FLOAT);
-                            val = BitConverter.GetBytes(float.Parse(num));
+                            val = BitConverter.GetBytes(float.Parse(num, System.Globalization.CultureInfo.InvariantCulture));
                         }
                         catch (Exception)
                         {
@@ -4623,7 +4623,7 @@ namespace tsBasic
                             // becomes 3000000000.0.
                             image.Add((byte)KEYWORD.FLOAT);
                             num += ".0";
-                            val = BitConverter.GetBytes(float.Parse(num));
+                            val = BitConverter.GetBytes(float.Parse(num, System.Globalization.CultureInfo.InvariantCulture));
                         }
                     }
                     foreach (var c in val)
@@ -4853,7 +4853,7 @@ namespace tsBasic
 
                     case (byte)KEYWORD.FLOAT:
                         {
-                            str += BitConverter.ToSingle(buff, i + 1).ToString();
+                            str += BitConverter.ToSingle(buff, i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
                             i += 4;
                             continue;
                         }

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Threading;
 using Xunit;
 
 namespace quataLor.Tests
@@ -95,6 +97,26 @@ namespace quataLor.Tests
             Assert.Equal("Ready\n6\nReady\n", basic.Run("点=3", "PRINT 点*2"));
             Assert.Equal("Out of range\n", basic.Run("70000 PRINT 1"));
             Assert.Equal("Ready\n", basic.Run("LIST"));
+        }
+
+        [Fact]
+        public void TheSourceReadsAndListsAlikeInEveryCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                var basic = new Basic();
+                Assert.Equal("3\nReady\n", basic.Run("PRINT 1.5*2"));
+                basic.Run("10 A=2.5");
+                Assert.Equal("   10 A=2.5\nReady\n", basic.Run("LIST"));
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
+                Assert.Equal("1\nReady\n", basic.Run("PRINT 1"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
