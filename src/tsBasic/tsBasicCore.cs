@@ -2215,7 +2215,9 @@ namespace tsBasic
                                 machineState.wordPtr++;
                                 var no = machineState.excutionCode[machineState.wordPtr++];
                                 dim = machineState.variableArray[no].dim;
-                                machineState.variableArray[no].val.CopyTo(patdata, 0);
+                                var val = machineState.variableArray[no].val;
+                                patdata = new int[val.GetLength(0), val.GetLength(1), val.GetLength(2)];
+                                Buffer.BlockCopy(val.Cast<object>().Select(v => Convert.ToInt32(v)).ToArray(), 0, patdata, 0, val.Length * sizeof(int));
                                 var parameters = getParamsBrackets();
                                 if (parameters.Length <= 2)
                                 {

@@ -5,7 +5,8 @@ using tsBasic;
 namespace quataLor.Tests
 {
     /// <summary>
-    /// The interpreter with its print and input hooks captured, the way a host supplies them.
+    /// The interpreter with its print, input and pattern hooks captured, the way a host supplies
+    /// them.
     /// </summary>
     class Basic : tsBasicCore
     {
@@ -24,6 +25,14 @@ namespace quataLor.Tests
         public override string input()
         {
             return Inputs.Dequeue();
+        }
+
+        public int[,,] Pattern;
+
+        public override object createPattern(int w, int h, int dim, int td, int[,,] data)
+        {
+            Pattern = data;
+            return data;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -117,6 +118,14 @@ namespace quataLor.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void GreadTakesItsPatternFromAnArray()
+        {
+            var basic = new Basic();
+            basic.Run("DIM P%(2)", "P%(1)=5", "GREAD G@ P%(0)");
+            Assert.Equal(new[] { 0, 5, 0 }, basic.Pattern.Cast<int>());
         }
 
         [Fact]
