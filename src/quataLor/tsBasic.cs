@@ -181,7 +181,9 @@ namespace quataLor
                 {
                     fname = Environment.CurrentDirectory + "/SaveData/" + fname;
                 }
-                return new Bitmap(fname);
+                // The bitmap is read from a copy of the file's bytes, so the file is not kept
+                // locked and a later GSAVE to it succeeds.
+                return new Bitmap(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(fname)));
             }
             catch (Exception)
             {
