@@ -500,6 +500,8 @@ namespace quataLor
         public void line(int screen, Point p1, Point p2, Color col, int mode, bool da=false )
         {
             using (Graphics g = Graphics.FromImage(graphicScreen[screen]))
+            using (Pen pen = new Pen(col))
+            using (SolidBrush brush = new SolidBrush(col))
             {
                 // With da set, SourceCopy writes the colour including its alpha instead of
                 // blending, so a transparent colour erases pixels.
@@ -510,13 +512,13 @@ namespace quataLor
                 switch (mode)
                 {
                     case 0:
-                        g.DrawLine(new Pen(col), p1, p2);
+                        g.DrawLine(pen, p1, p2);
                         break;
                     case 1:
-                        g.DrawRectangle(new Pen(col), p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
+                        g.DrawRectangle(pen, p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
                         break;
                     case 2:
-                        g.FillRectangle(new SolidBrush(col), p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
+                        g.FillRectangle(brush, p1.X, p1.Y, p2.X - p1.X, p2.Y - p1.Y);
                         break;
                     default:
                         break;
@@ -538,6 +540,8 @@ namespace quataLor
         public void circle( int screen, Rectangle rect, Color col, bool fill, int start = 0, int step = 0, bool da=false )
         {
             using (Graphics g = Graphics.FromImage(graphicScreen[screen]))
+            using (Pen pen = new Pen(col))
+            using (SolidBrush brush = new SolidBrush(col))
             {
                 if (da)
                 {
@@ -548,22 +552,22 @@ namespace quataLor
                     // A sweep of 0 (the default) means a full ellipse rather than an empty arc.
                     if (step == 0)
                     {
-                        g.FillEllipse(new SolidBrush(col), rect);
+                        g.FillEllipse(brush, rect);
                     }
                     else
                     {
-                        g.FillPie(new SolidBrush(col), rect, start, step);
+                        g.FillPie(brush, rect, start, step);
                     }
                 }
                 else
                 {
                     if (step == 0)
                     {
-                        g.DrawEllipse(new Pen(col), rect);
+                        g.DrawEllipse(pen, rect);
                     }
                     else
                     {
-                        g.DrawArc(new Pen(col), rect, start, step);
+                        g.DrawArc(pen, rect, start, step);
                     }
                 }
             }
@@ -914,6 +918,7 @@ namespace quataLor
                 g.CompositingMode = CompositingMode.SourceCopy;
                 g.SmoothingMode = SmoothingMode.None;
                 g.DrawImage(backGround, new Point(0, 0));
+                backGround.Dispose();
             }
 
             refreshFlag = true;
