@@ -3048,13 +3048,11 @@ namespace tsBasic
                     byte key = machineState.excutionCode[machineState.wordPtr];
                     switch (key)
                     {
-                        // These low codes must match the INT, FLOAT, HEX and related literal token
-                        // values for numeric arguments to be recognised.
-                        case 1:
-                        case 2:
-                        case 3:
-                        case 0x0c:
-                        case 0x0d:
+                        case (byte)KEYWORD.INT:
+                        case (byte)KEYWORD.HEX:
+                        case (byte)KEYWORD.FLOAT:
+                        case (byte)KEYWORD.ENVIRONMENT:
+                        case (byte)KEYWORD.ENVIRONMENT_ARRAY:
                         case (byte)'(':
                         case (byte)'-':
                         case (byte)KEYWORD.RND:
