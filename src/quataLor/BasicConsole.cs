@@ -76,7 +76,7 @@ namespace quataLor
 			}
 
 			// コンソールのサイズ決定
-			consoleSize = new Size( (int)( (float)ScreenSize.Width / (float)fontSize.Width ),
+			consoleSize = new Size( (int)( ScreenSize.Width / fontSize.Width ),
 									(int)( (float)( ScreenSize.Height + ConsoleFont.Height / 8 ) / (float)ConsoleFont.Height ) );
 
 			// テキスト表示用バッファ作成
@@ -266,7 +266,7 @@ namespace quataLor
 			// キー処理
 			if( e.KeyCode == Keys.Insert )
 			{
-				insertMode = insertMode ? false : true;
+				insertMode = !insertMode;
 			}
 			else if( e.KeyCode == Keys.Left )
 			{
@@ -350,7 +350,7 @@ namespace quataLor
 		{
 			// Ceiling keeps the cursor from starting left of the glyph when the averaged character
 			// width is fractional.
-			return new Point( (int)Math.Ceiling( (double)( x * fontSize.Width ) ), y * ConsoleFont.Height );
+			return new Point( (int)Math.Ceiling( x * fontSize.Width ), y * ConsoleFont.Height );
 		}
 
 		/// <summary>
@@ -742,7 +742,7 @@ namespace quataLor
                     g.CompositingMode = CompositingMode.SourceCopy;
                 }
                 g.SmoothingMode = SmoothingMode.None;
-                g.DrawImage(bmp, (Point)p);
+                g.DrawImage(bmp, p);
             }
 
             refreshFlag = true;

@@ -26,9 +26,6 @@ namespace tsBasic
         public virtual VERSION getVersion()
         {
             VERSION version;
-            version.ProductName = "";
-            version.VersionName = "";
-            version.Copyright = "";
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             version.ProductName = versionInfo.ProductName;
             version.VersionName = versionInfo.FileVersion;

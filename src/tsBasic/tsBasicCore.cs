@@ -2698,11 +2698,11 @@ namespace tsBasic
                     switch (machineState.variable[no].type)
                     {
                         case DEF_TYPE.INT:
-                            machineState.variable[no].val = Convert.ToInt32(exprInt());
+                            machineState.variable[no].val = exprInt();
                             return true;
 
                         case DEF_TYPE.FLOAT:
-                            machineState.variable[no].val = Convert.ToDouble(exprFloat());
+                            machineState.variable[no].val = exprFloat();
                             return true;
 
                         case DEF_TYPE.STR:
@@ -2751,11 +2751,11 @@ namespace tsBasic
                                         switch (machineState.variableArray[no].type)
                                         {
                                             case DEF_TYPE.INT:
-                                                machineState.variableArray[no].val[0, 0, idx0] = Convert.ToInt32(exprInt());
+                                                machineState.variableArray[no].val[0, 0, idx0] = exprInt();
                                                 break;
 
                                             case DEF_TYPE.FLOAT:
-                                                machineState.variableArray[no].val[0, 0, idx0] = Convert.ToDouble(exprFloat());
+                                                machineState.variableArray[no].val[0, 0, idx0] = exprFloat();
                                                 break;
 
                                             case DEF_TYPE.STR:
@@ -2774,11 +2774,11 @@ namespace tsBasic
                                         switch (machineState.variableArray[no].type)
                                         {
                                             case DEF_TYPE.INT:
-                                                machineState.variableArray[no].val[0, idx2, idx1] = Convert.ToInt32(exprInt());
+                                                machineState.variableArray[no].val[0, idx2, idx1] = exprInt();
                                                 break;
 
                                             case DEF_TYPE.FLOAT:
-                                                machineState.variableArray[no].val[0, idx2, idx1] = Convert.ToDouble(exprFloat());
+                                                machineState.variableArray[no].val[0, idx2, idx1] = exprFloat();
                                                 break;
 
                                             case DEF_TYPE.STR:
@@ -2798,11 +2798,11 @@ namespace tsBasic
                                         switch (machineState.variableArray[no].type)
                                         {
                                             case DEF_TYPE.INT:
-                                                machineState.variableArray[no].val[idx5, idx4, idx3] = Convert.ToInt32(exprInt());
+                                                machineState.variableArray[no].val[idx5, idx4, idx3] = exprInt();
                                                 break;
 
                                             case DEF_TYPE.FLOAT:
-                                                machineState.variableArray[no].val[idx5, idx4, idx3] = Convert.ToDouble(exprFloat());
+                                                machineState.variableArray[no].val[idx5, idx4, idx3] = exprFloat();
                                                 break;
 
                                             case DEF_TYPE.STR:
@@ -4607,7 +4607,7 @@ namespace tsBasic
                         catch (Exception)
                         {
                             errorPrint(ERRSTR_SYNTAX_ERROR);
-                            val = BitConverter.GetBytes((int)0);
+                            val = BitConverter.GetBytes(0);
                         }
                     }
                     else
@@ -4948,7 +4948,7 @@ namespace tsBasic
                 {
                     numStr += command[idx];
                     idx++;
-                };
+                }
                 // Line numbers run up to 65535.
                 ushort line;
                 if (!ushort.TryParse(numStr, out line))
@@ -4962,7 +4962,7 @@ namespace tsBasic
                     {
                         idx++;
                     }
-                    code.line = (ushort)line;
+                    code.line = line;
                     // Strips the number and following blanks by locating the rest of the text in
                     // the command.
                     code.code = convertInternalCode(command.Remove(0, command.IndexOf(command.Substring(idx))));
