@@ -25,7 +25,7 @@ namespace tsBasic
         protected string ERRSTR_MISSING_OPERAND = "Missing operand";
         protected string ERRSTR_MISSING_PARAMETER = "Missing parameter";
         protected string ERRSTR_OUT_OF_RANGE = "Out of range";
-        protected string ERRSTR_ILLEGAL_CTION_CALL = "Illegal function call";
+        protected string ERRSTR_ILLEGAL_FUNCTION_CALL = "Illegal function call";
         protected string ERRSTR_OUT_OF_DATA = "Out of data";
         protected string ERRSTR_DIRECTORY_DOSE_NOT_EXIST = "Directory does not exist";
         protected string ERRSTR_COULD_NOT_CREATE_DIRECTORY = "Could not create directory";
@@ -159,11 +159,11 @@ namespace tsBasic
         protected MACHINE_STATE machineState = new MACHINE_STATE();
         private uint waitBase = 0;
         public const int TOUCH_POINTS = 5;
+        private const int COMMAND_OFFSET = 80;
         /// <summary>
         /// STACK_SIZE also caps how many scalar and array variables the tokenizer will create,
         /// since a variable index must fit in one byte.
         /// </summary>
-        private const int COMMAND_OFFSET = 80;
         private const int STACK_SIZE = 256;
         private Random rand = new Random();
 
