@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Linq;
 
 namespace tsBasic
 {
@@ -134,7 +133,7 @@ namespace tsBasic
             {
                 var dir = Directory.GetDirectories(path, pattern, option);
                 var files = Directory.GetFiles(path, pattern, option);
-                return new string[][] { dir.ToArray(), files.ToArray() };
+                return new string[][] { dir, files };
             }
             catch (Exception)
             {
